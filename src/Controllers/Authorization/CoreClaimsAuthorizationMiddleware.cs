@@ -1,0 +1,110 @@
+using System.Security.Claims;
+
+namespace Core.Api.Controllers.Authorization;
+
+public sealed class AuthorizationErrorResponse
+{
+    public string Error { get; set; } = string.Empty;
+}
+
+public sealed class CoreClaimsPayload
+{
+    public string UserId { get; init; } = string.Empty;
+    public string? CustomerId { get; init; }
+    public IReadOnlyList<string> TenantIds { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> Roles { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> Permissions { get; init; } = Array.Empty<string>();
+    public IReadOnlyDictionary<string, string> Attributes { get; init; } =
+        new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+    public string? Division { get; init; }
+    public string? ProductArea { get; init; }
+    public string? LlcId { get; init; }
+    public string? PropertyId { get; init; }
+
+    public static CoreClaimsPayload FromPrincipal(ClaimsPrincipal principal)
+    {
+        var userId = FindFirst(principal, "user_id")
+                  ?? FindFirst(principal, CoreClaimTypes.LegacyUserIdClaims)
+                  ?? string.Empty;
+
+        var tenantIds = FindAll(
+            principal,
+            "tenant_id",
+            "tenant_ids",
+            "TenantId",
+            "tenant_uid");
+
+        var roles = FindAll(principal, "roles")
+            .Concat(FindAll(principal, CoreClaimTypes.LegacyRoleClaims))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+
+        var permissions = FindAll(principal, "permissions", "scope");
+
+        var attributes = principal.Claims
+            .Where(c => c.Type.StartsWith("abac:", StringComparison.OrdinalIgnoreCase))
+            .ToDictionary(
+                c => c.Type[5..],
+                c => c.Value,
+                StringComparer.OrdinalIgnoreCase);
+
+        var division = FindFirst(principal, "division");
+        var productArea = FindFirst(principal, "product_area");
+        var llcId = FindFirst(principal, "llc_id");
+        var propertyId = FindFirst(principal, "property_id");
+
+        AddAttributeIfPresent("division", division);
+        AddAttributeIfPresent("product_area", productArea);
+        AddAttributeIfPresent("llc_id", llcId);
+        AddAttributeIfPresent("property_id", propertyId);
+
+        return new CoreClaimsPayload
+        {
+            UserId = userId,
+            CustomerId = FindFirst(principal, "customer_id"),
+            TenantIds = tenantIds,
+            Roles = roles,
+            Permissions = permissions,
+            Division = division,
+            ProductArea = productArea,
+            LlcId = llcId,
+            PropertyId = propertyId,
+            Attributes = attributes
+        };
+
+        void AddAttributeIfPresent(string key, string? value)
+        {
+            if (!string.IsNullOrWhiteSpace(value))
+            {
+                attributes[key] = value;
+            }
+        }
+    }
+
+    internal static string? FindFirst(ClaimsPrincipal p, params string[] claimTypes)
+    {
+        foreach (var type in claimTypes)
+        {
+            var v = p.FindFirst(type)?.Value;
+            if (!string.IsNullOrWhiteSpace(v)) return v;
+        }
+
+        return null;
+    }
+
+    internal static IReadOnlyList<string> FindAll(ClaimsPrincipal p, params string[] claimTypes)
+    {
+        var values = new List<string>();
+
+        foreach (var type in claimTypes)
+        {
+            values.AddRange(p.Claims
+                .Where(c => string.Equals(c.Type, type, StringComparison.OrdinalIgnoreCase)
+                         && !string.IsNullOrWhiteSpace(c.Value))
+                .Select(c => c.Value));
+        }
+
+        return values.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+    }
+}

@@ -1,0 +1,37 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+
+namespace Core.Api.Controllers.Extensions;
+
+public static class EntityUtcTimestampsExtensions
+{
+    public static void ConfigureUtcTimestamps<TEntity>(this EntityTypeBuilder<TEntity> builder)
+        where TEntity : class
+    {
+        builder.Property<DateTime>("CreatedAt")
+            .HasColumnType("timestamp without time zone")
+            .IsRequired();
+
+        builder.Property<DateTime>("UpdatedAt")
+            .HasColumnType("timestamp without time zone");
+    }
+
+    public static void SetUtcTimestamps<TEntity>(this TEntity entity)
+        where TEntity : class
+    {
+        var type = typeof(TEntity);
+        var now = DateTime.UtcNow;
+
+        var createdAtProperty = type.GetProperty("CreatedAt");
+        if (createdAtProperty?.GetValue(entity) is DateTime createdAt && createdAt == default)
+        {
+            createdAtProperty.SetValue(entity, now);
+        }
+
+        var updatedAtProperty = type.GetProperty("UpdatedAt");
+        if (updatedAtProperty?.GetValue(entity) is DateTime updatedAt && updatedAt == default)
+        {
+            updatedAtProperty.SetValue(entity, now);
+        }
+    }
+}
