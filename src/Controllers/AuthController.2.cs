@@ -1,4 +1,3 @@
-using Core.Api.Authentication;
 using Core.Api.Security;
 using Core.Authentication;
 using Core.Authentication.Passkeys;
@@ -135,7 +134,7 @@ public partial class AuthController : CoreApiController
         if (!Guid.TryParse(userUidClaim, out var userUid))
             return Unauthorized();
 
-        var user = await jt.IdentityUsers.AsNoTracking().FirstOrDefaultAsync(x => x.UserUid == userUid, cancellationToken);
+        var user = await _dbContext.IdentityUsers.AsNoTracking().FirstOrDefaultAsync(x => x.UserUid == userUid, cancellationToken);
         if (user is null || !user.IsActive)
             return Unauthorized();
 
@@ -150,7 +149,7 @@ public partial class AuthController : CoreApiController
         if (Guid.TryParse(sessionUidRaw, out var sessionUid))
         {
             var now = DateTime.UtcNow;
-            var sessionIsActive = await jt.CoreSessions.AsNoTracking().AnyAsync(
+            var sessionIsActive = await _dbContext.CoreSessions.AsNoTracking().AnyAsync(
                 session => session.SessionUid == sessionUid
                     && session.UserUid == userUid
                     && session.RevokedAtUtc == null
@@ -206,13 +205,13 @@ public partial class AuthController : CoreApiController
         var sessionUidRaw = User.FindFirstValue("session_uid");
         if (Guid.TryParse(sessionUidRaw, out var sessionUid))
         {
-            var session = await jt.CoreSessions.FirstOrDefaultAsync(candidate => candidate.SessionUid == sessionUid, cancellationToken)
+            var session = await _dbContext.CoreSessions.FirstOrDefaultAsync(candidate => candidate.SessionUid == sessionUid, cancellationToken)
                 .ConfigureAwait(false);
             if (session is not null && session.RevokedAtUtc is null)
             {
                 session.RevokedAtUtc = DateTime.UtcNow;
                 session.AuthorizationUpdatedAtUtc = DateTime.UtcNow;
-                await jt.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+                await _dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             }
         }
 
@@ -232,7 +231,7 @@ public partial class AuthController : CoreApiController
             : Guid.Empty;
         var now = DateTime.UtcNow;
 
-        var sessions = await jt.CoreSessions
+        var sessions = await _dbContext.CoreSessions
             .AsNoTracking()
             .Where(session => session.UserUid == user.UserUid
                 && session.RevokedAtUtc == null
@@ -270,7 +269,7 @@ public partial class AuthController : CoreApiController
             return Unauthorized();
 
         var now = DateTime.UtcNow;
-        var revoked = await jt.CoreSessions
+        var revoked = await _dbContext.CoreSessions
             .Where(session => session.SessionUid == sessionUid
                 && session.UserUid == user.UserUid
                 && session.RevokedAtUtc == null)

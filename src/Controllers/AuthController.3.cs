@@ -3,12 +3,11 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using Core.Api;
-using Core.Api.Queries;
 using Core.Authentication;
 using Core.Authentication.Sso;
+using Core.Authentication.MultiFactor;
 using Core.Contracts;
 using Core.Identity;
-using Core.Identity.Entities;
 using Core.Persistence;
 using Core.Persistence.Entities;
 using Core.Primitives;
@@ -19,7 +18,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
-using Core.Persistence.Enums;
 
 namespace Core.Api.Controllers;
 
@@ -36,6 +34,8 @@ public partial class AuthController : CoreApiController
     private readonly IndigoAuthenticationService  _authService;
     private readonly SsoAuthenticationService     _ssoAuthenticationService;
     private readonly SsoAuthFlowStateService      _ssoAuthFlowStateService;
+    private readonly CoreDbContext                _dbContext;
+    private readonly CoreMultiFactorService       _multiFactorService;
 
     public AuthController(
         IJwtService                   jwtService,
@@ -45,7 +45,9 @@ public partial class AuthController : CoreApiController
         ILogger<AuthController>       logger,
         IndigoAuthenticationService   authService,
         SsoAuthenticationService      ssoAuthenticationService,
-        SsoAuthFlowStateService       ssoAuthFlowStateService)
+        SsoAuthFlowStateService       ssoAuthFlowStateService,
+        CoreDbContext                 dbContext,
+        CoreMultiFactorService        multiFactorService)
     {
         _jwtService                = jwtService;
         _refreshService            = refreshService;
@@ -55,6 +57,8 @@ public partial class AuthController : CoreApiController
         _authService               = authService;
         _ssoAuthenticationService  = ssoAuthenticationService;
         _ssoAuthFlowStateService   = ssoAuthFlowStateService;
+        _dbContext                 = dbContext;
+        _multiFactorService        = multiFactorService;
     }
 
     /// <summary>
@@ -126,7 +130,7 @@ public partial class AuthController : CoreApiController
             tenantUid,
             request.ProductCode ?? flowState.ProductCode,
             request.AppId ?? flowState.AppId,
-            new { Context = "oidc" },
+            ["oidc"],
             "urn:core:federated",
             DateTimeOffset.UtcNow,
             normalizedProviderKey,

@@ -2,30 +2,18 @@ using System.Data;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Core.Api.Http;
-using Core.Api.Gateway;
-using Core.Api.Settings;
-using Core.Api.Operations;
-using Core.Api.Primitives.Extensions;
 using Core.Contracts;
 using Core.Configuration.Settings;
 using Core.Data.Access;
-using Core.Logging;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Core.Persistence;
 using Core.Persistence.Entities;
 using Microsoft.Extensions.Http;
 using Core.Primitives;
-using Core.Persistence.Extensions;
-using Core.Application.Extensions;
-using Core.Api.Security.Extensions;
 
 namespace Core.Api.Controllers;
 
-[ApiController]
-[Route("/api/core/auth")]
-[Microsoft.AspNetCore.Http.Tags("Catalog")]
 public partial class AuthController : CoreApiController
 {
     public async Task<ActionResult<LoginResponse>> RefreshAsync(
@@ -39,10 +27,10 @@ public partial class AuthController : CoreApiController
 
         var now = DateTime.UtcNow;
         var refreshTokenHash = HashRefreshToken(request.RefreshToken);
-        await using var transaction = await DbContext.Database.BeginTransactionAsync(
+        await using var transaction = await _dbContext.Database.BeginTransactionAsync(
             IsolationLevel.ReadCommitted,
             cancellationToken).ConfigureAwait(false);
-        var session = await DbContext.CoreSessions
+        var session = await _dbContext.CoreSessions
             .AsNoTracking()
             .FirstOrDefaultAsync(
                 candidate => candidate.RefreshTokenHash == refreshTokenHash &&
@@ -55,7 +43,7 @@ public partial class AuthController : CoreApiController
             return Unauthorized("The broker session is invalid or expired.");
         }
 
-        var rotationCount = await DbContext.CoreSessions
+        var rotationCount = await _dbContext.CoreSessions
             .Where(candidate => candidate.SessionUid == session.SessionUid && candidate.RevokedAtUtc == null)
             .ExecuteUpdateAsync(
                 setters => setters
@@ -68,7 +56,7 @@ public partial class AuthController : CoreApiController
             return Unauthorized("The broker session has already been refreshed or revoked.");
         }
 
-        var identity = await DbContext.IdentityUsers
+        var identity = await _dbContext.IdentityUsers
             .FirstOrDefaultAsync(
                 candidate => candidate.UserUid == session.UserUid && candidate.IsActive,
                 cancellationToken)
@@ -115,7 +103,7 @@ public partial class AuthController : CoreApiController
         Guid tenantUid;
         if (string.Equals(tenantSlug, PrimitiveDefaults.CoreTenantSlug, StringComparison.OrdinalIgnoreCase))
         {
-            var staffRole = await DbContext.SecurityRoles
+            var staffRole = await _dbContext.SecurityRoles
                 .AsNoTracking()
                 .FirstOrDefaultAsync(
                     candidate =>
@@ -127,20 +115,20 @@ public partial class AuthController : CoreApiController
                     cancellationToken)
                 .ConfigureAwait(false);
             var hasStaffRole = staffRole is not null &&
-                await DbContext.IdentityUsers
+                await _dbContext.IdentityUsers
                     .AsNoTracking()
                     .AnyAsync(
                         candidate =>
-                            candidate.Email == normalizedEmail &&
+                            candidate.EmailAddress == normalizedEmail &&
                             candidate.IsActive &&
-                            DbContext.SecurityRoleAssignments.Any(
+                            _dbContext.SecurityRoleAssignments.Any(
                                 assignment =>
                                     assignment.UserUid == candidate.UserUid &&
                                     assignment.RoleUid == staffRole!.RoleUid &&
                                     assignment.TenantUid == null &&
                                     assignment.ApplicationId == null &&
                                     assignment.IsActive &&
-                                    DbContext.TenantMemberships.Any(
+                                    _dbContext.TenantMemberships.Any(
                                         TenantMembershipAccess.CanUseInitialTenantContext(
                                             assignment.TenantUid,
                                             candidate.UserUid))),
@@ -155,7 +143,7 @@ public partial class AuthController : CoreApiController
         }
         else
         {
-            var tenant = await DbContext.MasterTenants
+            var tenant = await _dbContext.MasterTenants
                 .AsNoTracking()
                 .FirstOrDefaultAsync(
                     candidate => candidate.TenantSlug == tenantSlug &&
@@ -168,25 +156,25 @@ public partial class AuthController : CoreApiController
                 return new AuthDiscoveryTenantResolution(null, null, requestedProduct);
             }
 
-            var hasMembership = await DbContext.IdentityUsers
+            var hasMembership = await _dbContext.IdentityUsers
                 .AsNoTracking()
                 .AnyAsync(
-                    candidate => candidate.Email == normalizedEmail &&
+                    candidate => candidate.EmailAddress == normalizedEmail &&
                         candidate.IsActive &&
-                        DbContext.TenantMemberships.Any(
+                        _dbContext.TenantMemberships.Any(
                             membership => TenantMembershipAccess.CanUseInitialTenantContext(
                                 membership.TenantUid,
                                 candidate.UserUid) &&
                                 membership.TenantUid == tenant.TenantUid &&
                                 membership.ProductCode == CoreApplicationCatalog.ProductCode &&
                                 membership.IsActive &&
-                                DbContext.SecurityRoleAssignments.Any(
+                                _dbContext.SecurityRoleAssignments.Any(
                                     assignment =>
                                         assignment.UserUid == candidate.UserUid &&
                                         assignment.TenantUid == null &&
                                         assignment.ApplicationId == null &&
                                         assignment.IsActive &&
-                                        DbContext.SecurityRoles.Any(
+                                        _dbContext.SecurityRoles.Any(
                                             role =>
                                                 role.RoleUid == assignment.RoleUid &&
                                                 role.TenantUid == TenantContext.AccountTenant &&
@@ -202,7 +190,7 @@ public partial class AuthController : CoreApiController
             }
         }
 
-        var activeProducts = await DbContext.ProductDefinitions
+        var activeProducts = await _dbContext.ProductDefinitions
             .AsNoTracking()
             .Where(product => product.IsActive)
             .Select(product => product.ProductCode)

@@ -6,12 +6,6 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Core.ApiClients.Edge.Identity;
-using Core.ApiClients.Core;
-using Core.ApiClients.Edge.Ldap;
-using Core.ApiClients.Core.Admin;
-using Core.Api.Shared.Security;
-using Core.Api.Shared.Support;
 using Core.Contracts;
 using Core.Identity;
 using Core.Persistence;
@@ -25,7 +19,6 @@ using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Primitives;
 using Microsoft.IdentityModel.Tokens;
-using Core.Persistence.Constants.Database;
 
 namespace Core.Api.Controllers;
 
@@ -50,7 +43,7 @@ public partial class AuthController : CoreApiController
         if (!string.IsNullOrWhiteSpace(request.TenantCode))
         {
             var normalizedCode = request.TenantCode.Trim().ToLowerInvariant();
-            var exact = await _iam.Tenants
+            var exact = await _dbContext.Tenants
                 .AsNoTracking()
                 .Where(t => t.TenantCode != null
                             && t.TenantCode.ToLower() == normalizedCode
@@ -100,7 +93,7 @@ public partial class AuthController : CoreApiController
 
     private async Task<AuthDiscoveryTenantResolution?> ResolveTenantInfoAsync(Guid tenantUid, CancellationToken cancellationToken)
     {
-        return await _iam.Tenants
+        return await _dbContext.Tenants
             .AsNoTracking()
             .Where(t => t.TenantId == tenantUid && t.IsActive)
             .Select(t => new AuthDiscoveryTenantResolution(
@@ -125,7 +118,7 @@ public partial class AuthController : CoreApiController
             return Array.Empty<Guid>();
         }
 
-        var entries = await _iam.CoreConfigurationEntries
+        var entries = await _dbContext.CoreConfigurationEntries
             .AsNoTracking()
             .Where(e => e.ScopeType == TenantSsoConfigurationScopeType && e.TenantUid != null)
             .ToListAsync(cancellationToken)

@@ -1,20 +1,13 @@
 using System.Globalization;
 using System.Security.Claims;
-using Core.Api.Gateway;
-using Core.Authentication.AccessControl;
-using Core.Authentication.Authorization;
 using Core.Authentication.JwtAuthentication;
-using Core.Authentication.Policies;
 using Core.Authentication.Sso;
 using Core.Authentication.Tenancy;
-using Core.Authentication.UserAccountVerification;
 using Core.Authentication.Passkeys;
 using Core.Authentication.MultiFactor;
-using Core.Authentication.SignIn;
 using Core.Authentication.SessionManagement;
 using Core.Configuration.Settings;
 using Core.Contracts;
-using Core.Identity.Services;
 using Core.Persistence;
 using Core.Persistence.Entities;
 using Core.Persistence.Entities.Config;
@@ -60,9 +53,9 @@ public partial class AuthController : CoreApiController
 
 		var providerKey = NormalizeProviderKey(request.ProviderKey.Trim());
 		if (string.Equals(providerKey, "microsoft-entra", StringComparison.OrdinalIgnoreCase)
-			&& MicrosoftEntraOidcSettingsResolver.IsHostConfigured(kf))
+			&& MicrosoftEntraOidcSettingsResolver.IsHostConfigured(_config))
 		{
-			var authorizationUrl = await ka.GetAuthorizationUrlAsync(
+			var authorizationUrl = await _ssoAuthenticationService.GetAuthorizationUrlAsync(
 				Uuid7.From(tenantGuid),
 				"AzureAD",
 				userType,
@@ -81,14 +74,14 @@ public partial class AuthController : CoreApiController
 			});
 		}
 
-		var providers = await ka.GetEnabledProvidersAsync(Uuid7.From(tenantGuid), userType);
+		var providers = await _ssoAuthenticationService.GetEnabledProvidersAsync(Uuid7.From(tenantGuid), userType);
 		var configuredProvider = providers.FirstOrDefault(p =>
 			string.Equals(NormalizeProviderKey(p.Provider), request.ProviderKey.Trim(), StringComparison.OrdinalIgnoreCase)
 			|| string.Equals(p.Provider, request.ProviderKey.Trim(), StringComparison.OrdinalIgnoreCase));
 
 		if (configuredProvider is not null)
 		{
-			var authorizationUrl = await ka.GetAuthorizationUrlAsync(
+			var authorizationUrl = await _ssoAuthenticationService.GetAuthorizationUrlAsync(
 				Uuid7.From(tenantGuid),
 				configuredProvider.Provider,
 				userType,
@@ -107,7 +100,7 @@ public partial class AuthController : CoreApiController
 			});
 		}
 
-		var configurationEntry = await jt.CoreConfigurationEntries
+		var configurationEntry = await _dbContext.CoreConfigurationEntries
 			.AsNoTracking()
 			.FirstOrDefaultAsync(
 				e => e.ScopeType == TenantAuthProviderScopeType
@@ -201,7 +194,7 @@ public partial class AuthController : CoreApiController
 			return Problem("transactionToken and code are required.", statusCode: 400);
 		}
 
-		var validation = await jz.ValidateChallengeAsync(request.TransactionToken, request.Code, cancellationToken).ConfigureAwait(false);
+		var validation = await _multiFactorService.ValidateChallengeAsync(request.TransactionToken, request.Code, cancellationToken).ConfigureAwait(false);
 		if (!validation.Succeeded || validation.User is null || validation.TenantUid is not Guid tenantUid || string.IsNullOrWhiteSpace(validation.SecondFactorMethod))
 		{
 			return validation.Status == CoreMultiFactorChallengeValidationStatus.Locked
@@ -246,7 +239,7 @@ public partial class AuthController : CoreApiController
 			return Problem("transactionToken is required.", statusCode: 400);
 		}
 
-		var challenge = await jz.ResendChallengeAsync(request.TransactionToken, cancellationToken).ConfigureAwait(false);
+		var challenge = await _multiFactorService.ResendChallengeAsync(request.TransactionToken, cancellationToken).ConfigureAwait(false);
 		if (challenge.Status == CoreMultiFactorChallengeIssueStatus.RateLimited)
 		{
 			if (challenge.RetryAfterUtc is DateTimeOffset retryAfterUtc)
@@ -279,7 +272,7 @@ public partial class AuthController : CoreApiController
 	[HttpGet("mfa/methods")]
 	public async Task<ActionResult<IReadOnlyList<AuthSecondFactorMethodSummary>>> ListSecondFactorMethods(CancellationToken cancellationToken = default)
 	{
-		if (!jz.IsEnabled)
+		if (!_multiFactorService.IsEnabled)
 		{
 			return NotFound();
 		}
@@ -290,7 +283,7 @@ public partial class AuthController : CoreApiController
 			return Unauthorized();
 		}
 
-		var methods = await jz.ListMethodsAsync(user.UserUid, cancellationToken).ConfigureAwait(false);
+		var methods = await _multiFactorService.ListMethodsAsync(user.UserUid, cancellationToken).ConfigureAwait(false);
 		return Ok(methods.Select(ToSecondFactorMethodSummary).ToList());
 	}
 
@@ -300,7 +293,7 @@ public partial class AuthController : CoreApiController
 		[FromBody] AuthTotpEnrollmentStartRequest request,
 		CancellationToken cancellationToken = default)
 	{
-		if (!jz.IsEnabled)
+		if (!_multiFactorService.IsEnabled)
 		{
 			return NotFound();
 		}
@@ -316,7 +309,7 @@ public partial class AuthController : CoreApiController
 			return Unauthorized();
 		}
 
-		var enrollment = await jz.BeginTotpEnrollmentAsync(user, request.DisplayName, cancellationToken).ConfigureAwait(false);
+		var enrollment = await _multiFactorService.BeginTotpEnrollmentAsync(user, request.DisplayName, cancellationToken).ConfigureAwait(false);
 		return Ok(new AuthTotpEnrollmentStartResponse
 		{
 			MethodUid = enrollment.MethodUid.ToString("D"),
@@ -331,7 +324,7 @@ public partial class AuthController : CoreApiController
 		[FromBody] AuthTotpEnrollmentCompleteRequest request,
 		CancellationToken cancellationToken = default)
 	{
-		if (!jz.IsEnabled)
+		if (!_multiFactorService.IsEnabled)
 		{
 			return NotFound();
 		}
@@ -352,13 +345,13 @@ public partial class AuthController : CoreApiController
 			return Unauthorized();
 		}
 
-		var activated = await jz.CompleteTotpEnrollmentAsync(user, methodUid, request.Code, cancellationToken).ConfigureAwait(false);
+		var activated = await _multiFactorService.CompleteTotpEnrollmentAsync(user, methodUid, request.Code, cancellationToken).ConfigureAwait(false);
 		if (!activated)
 		{
 			return BadRequest(new AuthMultiFactorOperationResponse { Error = "The authenticator code is invalid." });
 		}
 
-		var recoveryCodes = await jz.RegenerateRecoveryCodesAsync(user, cancellationToken).ConfigureAwait(false);
+		var recoveryCodes = await _multiFactorService.RegenerateRecoveryCodesAsync(user, cancellationToken).ConfigureAwait(false);
 		return Ok(new AuthMultiFactorOperationResponse
 		{
 			Succeeded = true,
@@ -370,7 +363,7 @@ public partial class AuthController : CoreApiController
 	[HttpPost("mfa/recovery-codes/regenerate")]
 	public async Task<ActionResult<AuthRecoveryCodesResponse>> RegenerateRecoveryCodes(CancellationToken cancellationToken = default)
 	{
-		if (!jz.IsEnabled)
+		if (!_multiFactorService.IsEnabled)
 		{
 			return NotFound();
 		}
@@ -386,7 +379,7 @@ public partial class AuthController : CoreApiController
 			return Unauthorized();
 		}
 
-		var codes = await jz.RegenerateRecoveryCodesAsync(user, cancellationToken).ConfigureAwait(false);
+		var codes = await _multiFactorService.RegenerateRecoveryCodesAsync(user, cancellationToken).ConfigureAwait(false);
 		await RevokeOtherSessionsForUserAsync(user, "auth.mfa.sessions_revoked_after_recovery_code_change", cancellationToken).ConfigureAwait(false);
 		return Ok(new AuthRecoveryCodesResponse { RecoveryCodes = codes.ToList() });
 	}
@@ -397,7 +390,7 @@ public partial class AuthController : CoreApiController
 		[FromBody] AuthMultiFactorMethodDeleteRequest request,
 		CancellationToken cancellationToken = default)
 	{
-		if (!jz.IsEnabled)
+		if (!_multiFactorService.IsEnabled)
 		{
 			return NotFound();
 		}
@@ -418,7 +411,7 @@ public partial class AuthController : CoreApiController
 			return Unauthorized();
 		}
 
-		var disabled = await jz.DisableMethodAsync(user, methodUid, cancellationToken).ConfigureAwait(false);
+		var disabled = await _multiFactorService.DisableMethodAsync(user, methodUid, cancellationToken).ConfigureAwait(false);
 		if (!disabled)
 		{
 			return NotFound(new AuthMultiFactorOperationResponse { Error = "The factor was not found." });

@@ -108,3 +108,72 @@ public sealed class CoreClaimsPayload
         return values.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 }
+
+/// <summary>
+/// Enforces the endpoint's <see cref="CoreAuthorizeAttribute"/> metadata against the caller's claims:
+/// 401 when not signed in, 403 with <see cref="AuthorizationErrorResponse"/> when a permission, role or attribute is missing.
+/// </summary>
+public sealed class CoreClaimsAuthorizationMiddleware
+{
+    private readonly RequestDelegate _next;
+
+    public CoreClaimsAuthorizationMiddleware(RequestDelegate next)
+    {
+        _next = next;
+    }
+
+    public async Task InvokeAsync(HttpContext context)
+    {
+        var requirements = context.GetEndpoint()?.Metadata.GetOrderedMetadata<CoreAuthorizeAttribute>();
+        if (requirements is null || requirements.Count == 0)
+        {
+            await _next(context);
+            return;
+        }
+
+        if (context.User.Identity?.IsAuthenticated != true)
+        {
+            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            return;
+        }
+
+        var payload = CoreClaimsPayload.FromPrincipal(context.User);
+        foreach (var requirement in requirements)
+        {
+            var error = FindMissing(requirement, payload);
+            if (error is not null)
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                await context.Response.WriteAsJsonAsync(new AuthorizationErrorResponse { Error = error });
+                return;
+            }
+        }
+
+        await _next(context);
+    }
+
+    private static string? FindMissing(CoreAuthorizeAttribute requirement, CoreClaimsPayload payload)
+    {
+        if (!string.IsNullOrWhiteSpace(requirement.Permission)
+            && !payload.Permissions.Contains(requirement.Permission, StringComparer.OrdinalIgnoreCase))
+        {
+            return $"Missing permission '{requirement.Permission}'.";
+        }
+
+        if (!string.IsNullOrWhiteSpace(requirement.Role)
+            && !payload.Roles.Contains(requirement.Role, StringComparer.OrdinalIgnoreCase))
+        {
+            return $"Missing role '{requirement.Role}'.";
+        }
+
+        if (!string.IsNullOrWhiteSpace(requirement.AttributeKey)
+            && (!payload.Attributes.TryGetValue(requirement.AttributeKey, out var value)
+                || (requirement.AttributeValue is not null
+                    && !string.Equals(value, requirement.AttributeValue, StringComparison.OrdinalIgnoreCase))))
+        {
+            return $"Missing attribute '{requirement.AttributeKey}'.";
+        }
+
+        return null;
+    }
+}

@@ -238,3 +238,16 @@ namespace Microsoft.AspNetCore.OpenApi.Generated
         }
     }
 }
+
+namespace Microsoft.AspNetCore.OpenApi.Generated
+{
+    /// <summary>Joins the file-local XML-comment transformers above to an OpenAPI document.</summary>
+    public static class XmlCommentTransformerRegistration
+    {
+        public static global::Microsoft.AspNetCore.OpenApi.OpenApiOptions AddXmlCommentTransformers(this global::Microsoft.AspNetCore.OpenApi.OpenApiOptions options)
+        {
+            options.AddSchemaTransformer(new XmlOpenApiSchemaTransformer());
+            return options.AddOperationTransformer(new XmlOpenApiOperationTransformer());
+        }
+    }
+}
