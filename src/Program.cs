@@ -89,7 +89,8 @@ app.MapControllers();
 app.MapCoreDiagnosticsEndpoints();
 app.MapOpenApi();
 app.MapGet("/api/core/health", (IConfiguration configuration, CancellationToken cancellationToken)
-    => PostgreSqlAreaHealth.CheckAsync(configuration, "Core", cancellationToken, "Core"));
+    => PostgreSqlAreaHealth.CheckAsync(configuration, "Core", cancellationToken, "Core"))
+    .WithTags("Core");
 
 app.Run();
 
