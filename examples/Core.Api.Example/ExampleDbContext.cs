@@ -19,14 +19,6 @@ public sealed class ExampleDbContext : DbContext
         note.HasKey(e => e.Id);
         note.ConfigureUtcTimestamps();
 
-        // ConfigureUtcTimestamps keeps the columns 'timestamp without time zone', to which Npgsql will not write a
-        // DateTime of Kind Utc: the UTC values are stored as they are and read back as UTC.
-        foreach (var name in new[] { nameof(ExampleNote.CreatedAt), nameof(ExampleNote.UpdatedAt) })
-        {
-            note.Property<DateTime>(name).HasConversion(
-                value => DateTime.SpecifyKind(value, DateTimeKind.Unspecified),
-                value => DateTime.SpecifyKind(value, DateTimeKind.Utc));
-        }
     }
 }
 

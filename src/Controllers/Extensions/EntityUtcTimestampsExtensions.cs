@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Core.Api.Controllers.Extensions;
 
@@ -10,11 +11,19 @@ public static class EntityUtcTimestampsExtensions
     {
         builder.Property<DateTime>("CreatedAt")
             .HasColumnType("timestamp without time zone")
+            .HasConversion(UtcWithoutZone)
             .IsRequired();
 
         builder.Property<DateTime>("UpdatedAt")
-            .HasColumnType("timestamp without time zone");
+            .HasColumnType("timestamp without time zone")
+            .HasConversion(UtcWithoutZone);
     }
+
+    // Npgsql writes only unspecified-kind values to "timestamp without time zone": the UTC value is stored as it is
+    // and read back as UTC.
+    private static readonly ValueConverter<DateTime, DateTime> UtcWithoutZone = new(
+        value => DateTime.SpecifyKind(value, DateTimeKind.Unspecified),
+        value => DateTime.SpecifyKind(value, DateTimeKind.Utc));
 
     public static void SetUtcTimestamps<TEntity>(this TEntity entity)
         where TEntity : class
