@@ -33,7 +33,13 @@ public sealed class AuthProviderDiscoveryResponse
 
 public sealed class AuthDiscoveredProvider
 {
+    /// <summary>The key to pass to POST start (and to entra/complete or oidc/complete).</summary>
     public string ProviderKey { get; set; } = string.Empty;
+
+    /// <summary>
+    /// "entra": the host's Microsoft Entra client (complete at entra/complete); "sso": a tenant SSO provider (complete
+    /// at oidc/complete); "configured": a tenant-configured provider whose challenge URL signs in elsewhere.
+    /// </summary>
     public string Kind { get; set; } = string.Empty;
 }
 
