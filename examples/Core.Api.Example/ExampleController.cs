@@ -73,8 +73,15 @@ public sealed class ExampleController : CoreApiController, IHasCurrentTenant
         return new EmptyResult();
     }
 
+    /// <summary>Does the host's part (the key's tenant and this example's product area), then reads the provider.</summary>
     [HttpGet("context")]
-    public ConfigurationResolutionContext GetResolutionContext() => _contextProvider.GetContext();
+    [RequireApiKeyTenant]
+    public ConfigurationResolutionContext GetResolutionContext()
+    {
+        HttpContext.Items["TenantUid"] = RequireApiKeyTenantAttribute.GetCurrentTenant(HttpContext)?.Uid;
+        HttpContext.Items["ProductArea"] = "example";
+        return _contextProvider.GetContext();
+    }
 
     /// <summary>Saves a note stamped with SetUtcTimestamps and returns it with its timestamps.</summary>
     [HttpPost("notes")]

@@ -145,11 +145,15 @@ public class PartsTests : IClassFixture<ExampleFactory>
     }
 
     [Fact]
-    public async Task Context_action_shows_the_environment()
+    public async Task Context_action_shows_the_environment_the_key_tenant_and_the_product_area()
     {
-        var context = await _factory.CreateClient().GetFromJsonAsync<JsonElement>("/api/example/context");
+        var client = _factory.CreateClient();
+        client.DefaultRequestHeaders.Add("X-API-Key", Key);
+        var context = await client.GetFromJsonAsync<JsonElement>("/api/example/context");
 
         Assert.Equal("Development", context.GetProperty("environment").GetString());
+        Assert.Equal(ExampleFactory.PlatformTenant, context.GetProperty("tenantUid").GetString());
+        Assert.Equal("example", context.GetProperty("productArea").GetString());
     }
 
     [Fact]
