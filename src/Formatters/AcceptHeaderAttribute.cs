@@ -52,10 +52,11 @@ public class AcceptHeaderAttribute : Attribute, IActionConstraint
     public int Order { get; }
 
     /// <summary>
-    /// Indicates whether or not the given content type is a subset of any of the supported content types.
+    /// Indicates whether or not the given content type is a subset of any of the supported content types, or, when it
+    /// is a wildcard, covers one of them.
     /// </summary>
     /// <param name="requestMediaType">The media type from the incoming request.</param>
-    /// <returns><c>true</c> if the given contentType is a subset of any of the supported contentTypes.</returns>
+    /// <returns><c>true</c> if the given contentType is a subset of (or a wildcard covering) any of the supported contentTypes.</returns>
     private bool IsSubsetOfAnyContentType(string requestMediaType)
     {
         if (string.IsNullOrEmpty(requestMediaType))
@@ -67,7 +68,7 @@ public class AcceptHeaderAttribute : Attribute, IActionConstraint
         foreach (var incoming in ContentTypes)
         {
             var incomingMediaType = new MediaType(incoming);
-            if (mediaType.IsSubsetOf(incomingMediaType))
+            if (mediaType.IsSubsetOf(incomingMediaType) || (mediaType.HasWildcard && incomingMediaType.IsSubsetOf(mediaType)))
             {
                 return true;
             }
@@ -87,7 +88,8 @@ public class AcceptHeaderAttribute : Attribute, IActionConstraint
             return ContentTypes.Any(t => string.Equals(t, "application/json", StringComparison.OrdinalIgnoreCase));
         }
 
-        return IsSubsetOfAnyContentType(accept!);
+        return MediaTypeHeaderValue.TryParseList(accept, out var mediaTypes)
+            && mediaTypes.Any(mediaType => IsSubsetOfAnyContentType(mediaType.ToString()));
     }
 
     // ContentTypes is a MediaTypeCollection that doesn't expose a constructor that accepts an IEnumerable<>,

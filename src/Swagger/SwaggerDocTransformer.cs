@@ -87,7 +87,7 @@ public static class SwaggerDocTransformer
         }
 
         var tick = name.IndexOf('`');
-        if (definition || type.IsGenericTypeDefinition)
+        if (definition)
         {
             return prefix + name;
         }

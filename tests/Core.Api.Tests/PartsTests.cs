@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text.Json;
+using Core.Api.Controllers.Extensions;
 using Core.Api.Example;
 using Core.Authentication;
 using Core.Contracts;
@@ -119,6 +120,9 @@ public class PartsTests : IClassFixture<ExampleFactory>
             Assert.Contains(value, await without.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.OK, (await GetAsync(path, _factory.Token(("user_id", "u-1"), (type, value)))).StatusCode);
         }
+
+        var scopes = _factory.Token(("scope", "openid example.reports.read"), ("abac:site", "a"), ("ABAC:Site", "b"));
+        Assert.Equal(HttpStatusCode.OK, (await GetAsync("reports", scopes)).StatusCode);
     }
 
     [Fact]
@@ -141,6 +145,8 @@ public class PartsTests : IClassFixture<ExampleFactory>
         Assert.Equal("application/x-core-binary", echo.Content.Headers.ContentType!.MediaType);
         Assert.Equal(body, await echo.Content.ReadAsByteArrayAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await PostBinaryAsync("application/json", "application/x-core-binary", body)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await PostBinaryAsync("text/html, application/x-core-binary", "application/x-core-binary", body)).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await PostBinaryAsync("*/*", "application/x-core-binary", body)).StatusCode);
         Assert.Equal(HttpStatusCode.UnsupportedMediaType, (await PostBinaryAsync("application/x-core-binary", "text/plain", body)).StatusCode);
     }
 
@@ -168,6 +174,8 @@ public class PartsTests : IClassFixture<ExampleFactory>
         var stored = await scope.ServiceProvider.GetRequiredService<ExampleDbContext>().Notes.FindAsync(note.Id);
         Assert.Equal(note.CreatedAt.Ticks / 10, stored!.CreatedAt.Ticks / 10);
         Assert.Equal(DateTimeKind.Utc, stored.UpdatedAt.Kind);
+        stored.SetUtcTimestamps();
+        Assert.True(stored.UpdatedAt > stored.CreatedAt);
     }
 
     private Task<HttpResponseMessage> GetAsync(string path, string? token = null, params (string Name, string Value)[] headers)

@@ -40,13 +40,17 @@ public sealed class CoreClaimsPayload
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        var permissions = FindAll(principal, "permissions", "scope");
+        var permissions = FindAll(principal, "permissions")
+            .Concat(FindAll(principal, "scope").SelectMany(scope => scope.Split(' ', StringSplitOptions.RemoveEmptyEntries)))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
 
         var attributes = principal.Claims
             .Where(c => c.Type.StartsWith("abac:", StringComparison.OrdinalIgnoreCase))
+            .GroupBy(c => c.Type[5..], StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
-                c => c.Type[5..],
-                c => c.Value,
+                g => g.Key,
+                g => g.First().Value,
                 StringComparer.OrdinalIgnoreCase);
 
         var division = FindFirst(principal, "division");

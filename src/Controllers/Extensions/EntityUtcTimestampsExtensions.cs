@@ -38,7 +38,7 @@ public static class EntityUtcTimestampsExtensions
         }
 
         var updatedAtProperty = type.GetProperty("UpdatedAt");
-        if (updatedAtProperty?.GetValue(entity) is DateTime updatedAt && updatedAt == default)
+        if (updatedAtProperty?.GetValue(entity) is DateTime)
         {
             updatedAtProperty.SetValue(entity, now);
         }
