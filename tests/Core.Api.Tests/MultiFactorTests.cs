@@ -102,6 +102,8 @@ public class MultiFactorTests : IClassFixture<CoreApiFactory>
         Assert.Equal(10, (await complete.Content.ReadFromJsonAsync<AuthMultiFactorOperationResponse>())!.RecoveryCodes.Count);
         var methods = await client.GetFromJsonAsync<List<AuthSecondFactorMethodSummary>>("/api/core/auth/mfa/methods");
         Assert.Contains(methods!, method => method.MethodUid == start.MethodUid && method.DisplayName == "Phone");
+        Assert.Equal(HttpStatusCode.OK, (await VerifyAsync(await AddChallengeAsync(user, tenantUid, "totp"), code)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await VerifyAsync(await AddChallengeAsync(user, tenantUid, "totp"), code)).StatusCode);
     }
 
     [Fact]
@@ -111,11 +113,9 @@ public class MultiFactorTests : IClassFixture<CoreApiFactory>
         await _factory.SignInAsync(user, tenantUid);
         var token = await AddChallengeAsync(user, tenantUid, "totp");
 
-        for (var attempt = 0; attempt < 5; attempt++)
-        {
-            Assert.Equal(HttpStatusCode.Unauthorized, (await VerifyAsync(token, "000000")).StatusCode);
-        }
+        var attempts = await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => VerifyAsync(token, "000000")));
 
+        Assert.Equal(5, attempts.Count(attempt => attempt.StatusCode == HttpStatusCode.Unauthorized));
         Assert.Equal(HttpStatusCode.TooManyRequests, (await VerifyAsync(token, "000000")).StatusCode);
     }
 

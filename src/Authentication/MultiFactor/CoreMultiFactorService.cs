@@ -62,6 +62,7 @@ public sealed class CoreMultiFactorService
     public const string RecoveryCodeMethod = "recovery_code";
     private const int RecoveryCodeCount = 10;
     private const string RecoveryCodeAlphabet = "abcdefghjkmnpqrstuvwxyz23456789";
+    private const int TotpStepSeconds = 30;
     private static readonly VerificationWindow TotpDrift = new(previous: 1, future: 1);
 
     private readonly CoreDbContext _dbContext;
@@ -85,7 +86,8 @@ public sealed class CoreMultiFactorService
 
     /// <summary>
     /// Checks the code against the challenge's method, or as an unused recovery code (then spent). Success consumes
-    /// the challenge; a failure counts an attempt; a challenge at the attempt limit is locked.
+    /// the challenge; each check first counts an attempt in one update, so that parallel checks can't pass the limit;
+    /// a challenge at the attempt limit is locked.
     /// </summary>
     public async Task<CoreMultiFactorChallengeValidationResult> ValidateChallengeAsync(string transactionToken, string code, CancellationToken cancellationToken)
     {
@@ -96,7 +98,10 @@ public sealed class CoreMultiFactorService
             return new CoreMultiFactorChallengeValidationResult { Status = CoreMultiFactorChallengeValidationStatus.Invalid };
         }
 
-        if (challenge.FailedAttempts >= MaxFailedAttempts)
+        if (await _dbContext.SecondFactorChallenges
+                .Where(candidate => candidate.ChallengeUid == challenge.ChallengeUid && candidate.FailedAttempts < MaxFailedAttempts)
+                .ExecuteUpdateAsync(setters => setters.SetProperty(candidate => candidate.FailedAttempts, candidate => candidate.FailedAttempts + 1), cancellationToken)
+                .ConfigureAwait(false) != 1)
         {
             return new CoreMultiFactorChallengeValidationResult { Status = CoreMultiFactorChallengeValidationStatus.Locked };
         }
@@ -113,7 +118,6 @@ public sealed class CoreMultiFactorService
 
         if (method is null)
         {
-            challenge.FailedAttempts++;
             await _dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             return new CoreMultiFactorChallengeValidationResult { Status = CoreMultiFactorChallengeValidationStatus.Invalid };
         }
@@ -236,7 +240,7 @@ public sealed class CoreMultiFactorService
                     && candidate.Status == "pending",
                 cancellationToken)
             .ConfigureAwait(false);
-        if (method?.SharedKey is null || !VerifyTotp(method.SharedKey, code.Trim(), DateTime.UtcNow))
+        if (method?.SharedKey is null || !VerifyTotp(method.SharedKey, code.Trim(), DateTime.UtcNow, out _))
         {
             return false;
         }
@@ -295,10 +299,15 @@ public sealed class CoreMultiFactorService
             .Where(method => method.UserUid == userUid && method.MethodType == TotpMethod && method.Status == "active")
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);
-        var match = methods.FirstOrDefault(method => method.SharedKey is not null && VerifyTotp(method.SharedKey, code, now));
+        // A code is taken once: its time step must come after the step of the method's last use, which is kept at
+        // the matched step's start when that lies ahead of now.
+        var timeStep = 0L;
+        var match = methods.FirstOrDefault(method => method.SharedKey is not null
+            && VerifyTotp(method.SharedKey, code, now, out timeStep)
+            && (method.LastUsedAtUtc is null || timeStep > TotpTimeStep(method.LastUsedAtUtc.Value)));
         if (match is not null)
         {
-            match.LastUsedAtUtc = now;
+            match.LastUsedAtUtc = timeStep > TotpTimeStep(now) ? DateTime.UnixEpoch.AddSeconds(timeStep * TotpStepSeconds) : now;
         }
 
         return match is not null;
@@ -313,8 +322,10 @@ public sealed class CoreMultiFactorService
             .ConfigureAwait(false) == 1;
     }
 
-    private static bool VerifyTotp(string sharedKey, string code, DateTime now)
-        => new Totp(Base32Encoding.ToBytes(sharedKey)).VerifyTotp(now, code, out _, TotpDrift);
+    private static bool VerifyTotp(string sharedKey, string code, DateTime now, out long timeStep)
+        => new Totp(Base32Encoding.ToBytes(sharedKey), TotpStepSeconds).VerifyTotp(now, code, out timeStep, TotpDrift);
+
+    private static long TotpTimeStep(DateTime value) => (long)(value - DateTime.UnixEpoch).TotalSeconds / TotpStepSeconds;
 
     private bool HashEquals(string expectedHash, string code)
         => CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(expectedHash), Encoding.ASCII.GetBytes(_hasher.HashRefreshToken(code)));
