@@ -235,7 +235,7 @@ public partial class AuthController : CoreApiController
             .AsNoTracking()
             .Where(session => session.UserUid == user.UserUid
                 && session.RevokedAtUtc == null
-                && session.RefreshTokenExpiresAtUtc > now)
+                && (session.RefreshTokenExpiresAtUtc ?? session.ExpiresAtUtc) > now)
             .OrderByDescending(session => session.CreatedAtUtc)
             .ToListAsync(cancellationToken)
             .ConfigureAwait(false);

@@ -76,7 +76,7 @@ public partial class AuthController : CoreApiController
 
 		var providers = await _ssoAuthenticationService.GetEnabledProvidersAsync(Uuid7.From(tenantGuid), userType);
 		var configuredProvider = providers.FirstOrDefault(p =>
-			string.Equals(NormalizeProviderKey(p.Provider), request.ProviderKey.Trim(), StringComparison.OrdinalIgnoreCase)
+			string.Equals(NormalizeProviderKey(p.Provider), providerKey, StringComparison.OrdinalIgnoreCase)
 			|| string.Equals(p.Provider, request.ProviderKey.Trim(), StringComparison.OrdinalIgnoreCase));
 
 		if (configuredProvider is not null)

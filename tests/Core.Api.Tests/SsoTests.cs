@@ -1,9 +1,11 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Core.Authentication.Sso;
 using Core.Contracts;
 using Core.Persistence.Entities.Config;
 using Core.Persistence.Entities.Iam;
+using Core.Primitives;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
@@ -106,6 +108,13 @@ public class SsoTests : IClassFixture<SsoApiFactory>
 
         (code, state) = await AuthorizeAsync(tenant, "microsoft-entra", "gone@acme.test");
         Assert.Equal(HttpStatusCode.Unauthorized, (await CompleteAsync("entra", "microsoft-entra", code, state)).StatusCode);
+
+        var other = await SeedTenantAsync();
+        await _factory.SeedUserAsync(other, "ann@acme.test");
+        (code, state) = await AuthorizeAsync(tenant, "acme-oidc", "ann@acme.test");
+        using var scope = _factory.Services.CreateScope();
+        var sso = scope.ServiceProvider.GetRequiredService<SsoAuthenticationService>();
+        Assert.False((await sso.AuthenticateAsync(Uuid7.From(other), "acme-oidc", code, ReturnUrl, state, null)).Success);
     }
 
     private async Task<(string Code, string State)> AuthorizeAsync(Guid tenant, string providerKey, string loginHint)

@@ -156,7 +156,9 @@ public sealed class SsoAuthenticationService
         string state,
         string? codeVerifier)
     {
-        if (!_flowStateService.TryValidateState(state, out _))
+        if (!_flowStateService.TryValidateState(state, out var flowState)
+            || flowState.TenantUid != tenantUid.Value
+            || (flowState.RedirectUri is not null && !string.Equals(flowState.RedirectUri, redirectUri, StringComparison.Ordinal)))
         {
             return Failure("Invalid auth state.");
         }
