@@ -118,7 +118,6 @@ public sealed class CoreMultiFactorService
 
         if (method is null)
         {
-            await _dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             return new CoreMultiFactorChallengeValidationResult { Status = CoreMultiFactorChallengeValidationStatus.Invalid };
         }
 
