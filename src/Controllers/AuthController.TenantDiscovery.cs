@@ -49,7 +49,7 @@ public partial class AuthController : CoreApiController
                             && t.TenantCode.ToLower() == normalizedCode
                             && t.IsActive)
                 .Select(t => new AuthDiscoveryTenantResolution(
-                    (Guid?)t.TenantId,
+                    t.TenantId,
                     t.TenantCode,
                     t.DisplayName,
                     false,
@@ -97,7 +97,7 @@ public partial class AuthController : CoreApiController
             .AsNoTracking()
             .Where(t => t.TenantId == tenantUid && t.IsActive)
             .Select(t => new AuthDiscoveryTenantResolution(
-                (Guid?)t.TenantId,
+                t.TenantId,
                 t.TenantCode,
                 t.DisplayName,
                 false,

@@ -204,7 +204,7 @@ public partial class AuthController : CoreApiController
 
 		var accessClaimType = validation.SecondFactorMethod == "email_code"
 			? "urn:core:aal1:email-code"
-			: "urn:core:aal2";
+			: StrongAuthenticationAssurance;
 
 		var issuedBrokerToken = await IssueBrokerTokenAsync(
 			validation.User,
@@ -244,7 +244,7 @@ public partial class AuthController : CoreApiController
 		{
 			if (challenge.RetryAfterUtc is DateTimeOffset retryAfterUtc)
 			{
-				Response.Headers.RetryAfter = Math.Max(1, (int)Math.Ceiling((retryAfterUtc - DateTimeOffset.UtcNow).TotalSeconds)).ToString(System.Globalization.CultureInfo.InvariantCulture);
+				Response.Headers.RetryAfter = Math.Max(1, (int)Math.Ceiling((retryAfterUtc - DateTimeOffset.UtcNow).TotalSeconds)).ToString(CultureInfo.InvariantCulture);
 			}
 
 			return StatusCode(StatusCodes.Status429TooManyRequests, ToSecondFactorChallengeResponse(challenge, includeSentAt: true));

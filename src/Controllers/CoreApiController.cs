@@ -6,8 +6,8 @@ using System.Text.Json;
 
 namespace Core.Api.Controllers;
 
-[Microsoft.AspNetCore.Mvc.ApiController]
-public abstract class CoreApiController : Microsoft.AspNetCore.Mvc.ControllerBase
+[ApiController]
+public abstract class CoreApiController : ControllerBase
 {
     protected string? RequestContentType =>
         Request.ContentType?.ToLowerInvariant();
@@ -15,23 +15,23 @@ public abstract class CoreApiController : Microsoft.AspNetCore.Mvc.ControllerBas
     protected string AcceptHeader =>
         Request.Headers.Accept.ToString().ToLowerInvariant();
 
-    protected Microsoft.AspNetCore.Mvc.IActionResult? RejectUnsupportedRequestContentType()
+    protected IActionResult? RejectUnsupportedRequestContentType()
     {
         if (string.IsNullOrWhiteSpace(RequestContentType)
             || !(IsCoreBinaryContentType(RequestContentType) || IsJsonContentType(RequestContentType)))
         {
-            var problem = new Microsoft.AspNetCore.Mvc.ProblemDetails
+            var problem = new ProblemDetails
             {
-                Status = 415,
+                Status = StatusCodes.Status415UnsupportedMediaType,
                 Title = "Unsupported Media Type",
-                Detail = "Content-Type must be one of: application/json, application/x-core-binary.",
+                Detail = ContentTypeHelpers.SupportedRequestContentTypesMessage,
             };
 
-            var result = new Microsoft.AspNetCore.Mvc.ObjectResult(problem)
+            var result = new ObjectResult(problem)
             {
-                StatusCode = 415,
+                StatusCode = StatusCodes.Status415UnsupportedMediaType,
             };
-            result.ContentTypes.Add(new Microsoft.Net.Http.Headers.MediaTypeHeaderValue("application/json"));
+            result.ContentTypes.Add(new MediaTypeHeaderValue(ContentTypeHelpers.JsonContentType));
 
             return result;
         }
@@ -39,13 +39,13 @@ public abstract class CoreApiController : Microsoft.AspNetCore.Mvc.ControllerBas
         return null;
     }
 
-    protected static string CoreBinaryContentType => "application/x-core-binary";
+    protected static string CoreBinaryContentType => ContentTypeHelpers.CoreBinaryContentType;
 
     protected static bool IsCoreBinaryContentType(string contentType) =>
         ContentTypeHelpers.IsCoreBinaryContentType(contentType);
 
     protected static bool IsJsonContentType(string contentType) =>
-        global::Core.Api.Formatters.ContentTypeHelpers.IsJsonContentType(contentType);
+        ContentTypeHelpers.IsJsonContentType(contentType);
 
     protected static bool IsCoreBinaryAccept(string accept) =>
         ContentTypeHelpers.IsCoreBinaryAccept(accept);

@@ -109,7 +109,7 @@ public static class CoreDiagnosticsEndpoints
             response.WriteTo(writer);
         } // writer flushed here
 
-        return TypedResults.Bytes(stream.ToArray(), "application/x-core-binary");
+        return TypedResults.Bytes(stream.ToArray(), ContentTypeHelpers.CoreBinaryContentType);
     }
 
     private static IResult? RejectUnsupportedRequestContentType(string? requestContentType)
@@ -127,7 +127,7 @@ public static class CoreDiagnosticsEndpoints
         {
             Status = StatusCodes.Status415UnsupportedMediaType,
             Title = "Unsupported Media Type",
-            Detail = "Content-Type must be one of: application/json, application/x-core-binary."
+            Detail = ContentTypeHelpers.SupportedRequestContentTypesMessage
         }, statusCode: StatusCodes.Status415UnsupportedMediaType);
     }
 

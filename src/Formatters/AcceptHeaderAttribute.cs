@@ -32,9 +32,9 @@ public class AcceptHeaderAttribute : Attribute, IActionConstraint
         // This will throw FormatException if contentType is not a valid media type, which can be used to
         // provide better error message when calling the constructor.
         MediaTypeHeaderValue.Parse(contentType);
-        foreach (var incoming in otherContentTypes)
+        foreach (var otherContentType in otherContentTypes)
         {
-            MediaTypeHeaderValue.Parse(incoming);
+            MediaTypeHeaderValue.Parse(otherContentType);
         }
         ContentTypes = GetContentTypes(contentType, otherContentTypes);
     }
@@ -65,10 +65,10 @@ public class AcceptHeaderAttribute : Attribute, IActionConstraint
         }
 
         var mediaType = new MediaType(requestMediaType);
-        foreach (var incoming in ContentTypes)
+        foreach (var contentType in ContentTypes)
         {
-            var incomingMediaType = new MediaType(incoming);
-            if (mediaType.IsSubsetOf(incomingMediaType) || (mediaType.HasWildcard && incomingMediaType.IsSubsetOf(mediaType)))
+            var supportedMediaType = new MediaType(contentType);
+            if (mediaType.IsSubsetOf(supportedMediaType) || (mediaType.HasWildcard && supportedMediaType.IsSubsetOf(mediaType)))
             {
                 return true;
             }
@@ -85,7 +85,7 @@ public class AcceptHeaderAttribute : Attribute, IActionConstraint
         // if there is no Accept header, the action is only selected when it supports JSON
         if (string.IsNullOrEmpty(accept))
         {
-            return ContentTypes.Any(t => string.Equals(t, "application/json", StringComparison.OrdinalIgnoreCase));
+            return ContentTypes.Any(t => string.Equals(t, ContentTypeHelpers.JsonContentType, StringComparison.OrdinalIgnoreCase));
         }
 
         return MediaTypeHeaderValue.TryParseList(accept, out var mediaTypes)

@@ -8,7 +8,7 @@ using Core.Configuration;
 
 namespace Core.Api.Formatters;
 
-[System.AttributeUsage(AttributeTargets.All)]
+[AttributeUsage(AttributeTargets.All)]
 public class AuthorizeServiceAttribute : Attribute, IAsyncActionFilter
 {
     private const string ApiKeyHeaderName = "X-API-Key";

@@ -11,8 +11,8 @@ public static class HttpResponseExtensions
     /// </summary>
     public static BinaryWriter StartCoreBinaryResponse(this HttpResponse response)
     {
-        response.ContentType = "application/x-core-binary";
-        response.StatusCode = 200;
+        response.ContentType = ContentTypeHelpers.CoreBinaryContentType;
+        response.StatusCode = StatusCodes.Status200OK;
         return new BinaryWriter(response.Body);
     }
 }

@@ -1,4 +1,4 @@
-// The identity provider's stand-in: a stand-in for Microsoft Entra ID and other OIDC providers, for local runs and
+// A stand-in for Microsoft Entra ID and other OIDC providers, for local runs and
 // tests. It is NOT a real identity provider: it signs in whoever login_hint names, with no password or consent.
 //   GET /authorize?client_id&redirect_uri&state&login_hint[&groups=a,b][&roles=r][&code_challenge&code_challenge_method]
 //       redirects to redirect_uri?code=<one-time code>&state=<state>.

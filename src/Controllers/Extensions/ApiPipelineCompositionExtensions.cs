@@ -1,6 +1,8 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
+using System.Text.Json;
 
 namespace Core.Api.Controllers.Extensions;
 public static class ApiPipelineCompositionExtensions
@@ -45,7 +47,7 @@ public static class ApiPipelineCompositionExtensions
             await next().ConfigureAwait(false);
             if (!context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase) ||
                 context.Response.HasStarted ||
-                context.Response.StatusCode is not (401 or 403) ||
+                context.Response.StatusCode is not (StatusCodes.Status401Unauthorized or StatusCodes.Status403Forbidden) ||
                 context.Response.ContentLength.GetValueOrDefault() > 0)
             {
                 return;
@@ -53,9 +55,9 @@ public static class ApiPipelineCompositionExtensions
 
             var statusCode = context.Response.StatusCode;
             context.Response.ContentType = "application/problem+json";
-            await context.Response.WriteAsync(System.Text.Json.JsonSerializer.Serialize(new Microsoft.AspNetCore.Mvc.ProblemDetails
+            await context.Response.WriteAsync(JsonSerializer.Serialize(new ProblemDetails
             {
-                Title = statusCode == 401 ? "Unauthorized" : "Forbidden",
+                Title = statusCode == StatusCodes.Status401Unauthorized ? "Unauthorized" : "Forbidden",
                 Status = statusCode,
                 Instance = context.Request.Path,
                 Extensions = { ["traceId"] = context.TraceIdentifier },
